@@ -1,0 +1,31 @@
+using System;
+using System.Diagnostics;
+
+namespace Utilities
+{
+    /// <summary>
+    /// Derived types need a constructor that takes no arguments; it may be non-public, because the
+    /// instance is created through reflection with nonPublic set to true.
+    /// </summary>
+    public abstract class SingletonBase<T> where T : class
+    {
+        private static readonly Lazy<T> _instance = new Lazy<T>(() =>
+        {
+            var isnalce = (T)Activator.CreateInstance(typeof(T), true);
+
+            var service = isnalce as IInitializable;
+            // Initialize runs once, inside the Lazy factory, so callers never see an instance
+            // before it has been initialized.
+            service?.Initialize();
+
+            return isnalce;
+        });
+
+        protected SingletonBase()
+        {
+        }
+
+        [DebuggerBrowsable(DebuggerBrowsableState.Never), DebuggerNonUserCode]
+        public static T Instance => _instance.Value;
+    }
+}
