@@ -1,0 +1,52 @@
+using Utilities;
+using Xunit;
+
+namespace Tests
+{
+    public class AppSessionManagerTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "sessions-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            FileUtils.DeleteDirQuietly(_folder, true);
+            FileUtils.DeleteDirQuietly(_folder + "-export", true);
+        }
+
+        [Fact]
+        public void SessionIdsAreKeptForTheNextInstance()
+        {
+            var first = new AppSessionManager();
+            first.Initialize(_folder);
+            string id = first.GetApplicationSessionId("App1");
+            Assert.Matches("^[0-9a-f]{32}$", id);
+            Assert.Equal(id, first.GetApplicationSessionId("App1"));
+
+            var second = new AppSessionManager();
+            second.Initialize(_folder);
+            Assert.Equal(id, second.GetApplicationSessionId("App1"));
+            string renewed = second.GetApplicationSessionId("App1", true);
+            Assert.NotEqual(id, renewed);
+
+            var third = new AppSessionManager();
+            third.Initialize(_folder);
+            Assert.Equal(renewed, third.GetApplicationSessionId("App1"));
+        }
+
+        [Fact]
+        public void SessionFileIsExportedAndRemoved()
+        {
+            var manager = new AppSessionManager();
+            manager.Initialize(_folder);
+            manager.GetApplicationSessionId("App1");
+            string copy = Path.Combine(_folder + "-export", "copy.xml");
+
+            Assert.False(manager.ExportCurrentSessionFile(""));
+            Assert.True(manager.ExportCurrentSessionFile(copy));
+            Assert.Equal(File.ReadAllText(manager.CurrentSessionFileFullPath), File.ReadAllText(copy));
+
+            Assert.True(manager.DelCurrentSessionXMLFile());
+            Assert.False(Directory.Exists(_folder));
+        }
+    }
+}
