@@ -48,5 +48,21 @@ namespace Tests
             Assert.True(manager.DelCurrentSessionXMLFile());
             Assert.False(Directory.Exists(_folder));
         }
+
+        [Fact]
+        public void AnInvalidFolderFallsBackToTheApplicationFolder()
+        {
+            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app_session_info.xml");
+            try
+            {
+                AppSessionManager.Instance.Initialize(null);
+                string id = AppSessionManager.Instance.GetApplicationSessionId("App1");
+                Assert.Contains(id, File.ReadAllText(file));
+            }
+            finally
+            {
+                FileUtils.DeleteFileQuietly(file);
+            }
+        }
     }
 }

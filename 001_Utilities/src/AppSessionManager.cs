@@ -46,7 +46,7 @@ namespace Utilities
                 {
                     string curSessionFileFullPath = GetSessionFileFullPath(saveSessionFileFolder);
                     CurrentSessionFileFullPath = curSessionFileFullPath;
-                    CurrentSessionFolder = saveSessionFileFolder;
+                    CurrentSessionFolder = Path.GetDirectoryName(curSessionFileFullPath);
                     if (File.Exists(curSessionFileFullPath))
                     {
                         loadSessionData(curSessionFileFullPath);
