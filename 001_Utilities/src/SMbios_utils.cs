@@ -8,13 +8,13 @@ namespace Utilities
     public static class SMbios_utils
     {
         /// <summary>
-        /// Returns the string numbered stringIndex - 1 from a run of null-terminated ANSI strings.
-        /// An index of 1 or less returns an empty string, and for 3 it returns the second string.
+        /// Returns string number stringIndex (1-based, as SMBIOS numbers them) from a run of
+        /// null-terminated ANSI strings. An index below 1 returns an empty string.
         /// </summary>
         public static string getBIOSTableString(IntPtr startPtr, int stringIndex)
         {
             string BIOSTable = string.Empty;
-            for (int i = 1;i<stringIndex; i++)
+            for (int i = 1;i<=stringIndex; i++)
             {
                 BIOSTable = Marshal.PtrToStringAnsi(startPtr);
                 // Skips the characters plus their terminating null byte, for example "abc" moves
@@ -81,9 +81,8 @@ namespace Utilities
 
                     IntPtr BIOSStart = start + oemString.Length;
                     string BIOSString = string.Empty;
-                    // Starting at 1 and passing i means string i - 1 is read, so the first string
-                    // (i = 1) comes back empty, and the last string is never checked.
-                    for (int i=1;i<oemString.Count;i++)
+                    // OEM strings are numbered 1 to Count.
+                    for (int i=1;i<=oemString.Count;i++)
                     {
                         BIOSString = getBIOSTableString(BIOSStart, i);
                         if (BIOSString.StartsWith("1"))
