@@ -123,9 +123,9 @@ namespace TelemetryLib
             // the log line below.
             if (e.ExceptionDetails.GetType()== typeof(FolderPathException))
             {
-                // A folder path failure stops the schedule without logging and without clearing
-                // isWorking, so a later StartClient call still returns false.
-                Client.ScheduleStop();
+                // A folder path failure stops the client without logging; StopClient clears
+                // isWorking, so a later StartClient call can start it again.
+                StopClient();
                 return;
             }
 
