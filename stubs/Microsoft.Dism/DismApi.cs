@@ -29,7 +29,6 @@ namespace Microsoft.Dism
 
     public class DismSession
     {
-        internal string ImagePath { get; set; }
         internal bool IsOpen { get; set; }
     }
 
@@ -81,14 +80,13 @@ namespace Microsoft.Dism
                 Require(mount != null, "No image is mounted at " + mountPath);
                 _mounts.Remove(mount);
             }
-            progress?.Invoke(new DismProgress { Current = 100, Total = 100 });
         }
 
         public static DismSession OpenOfflineSession(string imagePath)
         {
             EnsureInitialized();
             Require(Directory.Exists(imagePath), "The image folder does not exist: " + imagePath);
-            return new DismSession { ImagePath = imagePath, IsOpen = true };
+            return new DismSession { IsOpen = true };
         }
 
         public static void CloseSession(DismSession session)
@@ -113,7 +111,6 @@ namespace Microsoft.Dism
         public static void CommitImage(DismSession session, bool flag, DismProgressCallback progress, object userData)
         {
             EnsureOpen(session);
-            progress?.Invoke(new DismProgress { Current = 100, Total = 100 });
         }
 
         private static DismMountedImageInfo FindMount(string mountPath)
@@ -130,10 +127,7 @@ namespace Microsoft.Dism
 
         private static void EnsureInitialized()
         {
-            if (!_initialized)
-            {
-                throw new InvalidOperationException("DismApi is not initialized.");
-            }
+            Require(_initialized, "DismApi is not initialized.");
         }
 
         private static void Require(bool condition, string message)
