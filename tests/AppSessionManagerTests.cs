@@ -45,8 +45,12 @@ namespace Tests
             Assert.True(manager.ExportCurrentSessionFile(copy));
             Assert.Equal(File.ReadAllText(manager.CurrentSessionFileFullPath), File.ReadAllText(copy));
 
+            // Only the session file goes: what else the folder holds stays.
+            string other = Path.Combine(_folder, "other.txt");
+            File.WriteAllText(other, "kept");
             Assert.True(manager.DelCurrentSessionXMLFile());
-            Assert.False(Directory.Exists(_folder));
+            Assert.False(File.Exists(manager.CurrentSessionFileFullPath));
+            Assert.True(File.Exists(other));
         }
 
         [Fact]

@@ -29,6 +29,19 @@ namespace Tests
             Assert.True(FileUtils.CopyFileQuietly(source, target));
             Assert.Equal("A", File.ReadAllText(target));
             Assert.False(FileUtils.CopyFileQuietly(Path.Combine(_root, "missing.txt"), target));
+
+            // A bare file name is a file in the current folder.
+            string current = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(_root);
+            try
+            {
+                Assert.True(FileUtils.CopyFileQuietly(source, "b.txt"));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(current);
+            }
+            Assert.Equal("A", File.ReadAllText(Path.Combine(_root, "b.txt")));
         }
 
         [Fact]
@@ -52,6 +65,12 @@ namespace Tests
             Assert.True(FileUtils.CopyDirectoryQuietly(Path.Combine(_root, "src"), dest));
             Assert.Equal("top", File.ReadAllText(Path.Combine(dest, "top.txt")));
             Assert.Equal("leaf", File.ReadAllText(Path.Combine(dest, "sub", "deep", "leaf.txt")));
+
+            // A file that cannot be copied (a folder holds its name) makes the copy fail; the rest is copied.
+            string blocked = Path.Combine(_root, "blocked");
+            Directory.CreateDirectory(Path.Combine(blocked, "top.txt"));
+            Assert.False(FileUtils.CopyDirectoryQuietly(Path.Combine(_root, "src"), blocked));
+            Assert.True(File.Exists(Path.Combine(blocked, "sub", "deep", "leaf.txt")));
         }
 
         [Fact]

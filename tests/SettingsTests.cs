@@ -116,6 +116,18 @@ namespace Tests
         }
 
         [Fact]
+        public void AnOSEntryWithANonNumericIndexDropsOnlyTheMapOfItsFile()
+        {
+            WriteBase(SettingsXml(Platform("any", "mode=base"), "<os index=\"1\" code=\"W10\" subcode=\"PRO\"/>"));
+            WriteOverride(SettingsXml("", "<os index=\"first\" code=\"W11\" subcode=\"HOME\"/>"));
+            SysSosSettingsParser.ReSetFilePath(_dir);
+
+            var parser = new TestSettingsParser();
+            Assert.Equal("base", parser.GetValue("mode"));
+            Assert.Equal("W10", parser.OSMaps.Single().Code);
+        }
+
+        [Fact]
         public void VerifyManifestRefusesUnsignedAndUntrustedFiles()
         {
             string unsigned = WriteBase(SettingsXml(Platform("any", "mode=base")));

@@ -170,15 +170,15 @@ namespace Utilities
                 string sessionFile = CurrentSessionFileFullPath;
                 if (!string.IsNullOrEmpty(sessionFile) && File.Exists(sessionFile))
                 {
-                    //delete the folder of current user session file
-                    ret = FileUtils.DeleteDirQuietly(Path.GetDirectoryName(sessionFile), true);
-                    Log.Info("Delete current app session xml directory and files ,result" + ret.ToString());
+                    //delete the current user session file
+                    ret = FileUtils.DeleteFileQuietly(sessionFile);
+                    Log.Info("Delete current app session xml file ,result" + ret.ToString());
                 }
             }
             catch (Exception ex)
             {
                 ret = false;
-                Log.Error("Exception occurred when delete current app session xml directory and files : " + ex.ToString());
+                Log.Error("Exception occurred when delete current app session xml file : " + ex.ToString());
             }
             return ret;
         }

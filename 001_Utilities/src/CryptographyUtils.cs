@@ -7,7 +7,7 @@ namespace Utilities
     {
         public static byte[] GenerateRandomSalt(int saltByteLength)
         {
-            RNGCryptoServiceProvider provider = new RNGCryptoServiceProvider();
+            using RNGCryptoServiceProvider provider = new RNGCryptoServiceProvider();
             byte[] salt = new byte[saltByteLength];
             provider.GetBytes(salt);
             return salt;

@@ -125,7 +125,7 @@ namespace Utilities
             bool ret = true;
             try
             {
-                DismApi.CommitImage(session, true, progressNotifier, userData);
+                DismApi.CommitImage(session, false, progressNotifier, userData);
             }
             catch (Exception ex)
             {

@@ -18,7 +18,7 @@ namespace Utilities
                 if (File.Exists(sourceFile))
                 {
                     string destPath = Path.GetDirectoryName(targetFile);
-                    if(!Directory.Exists(destPath))
+                    if(!string.IsNullOrEmpty(destPath) && !Directory.Exists(destPath))
                     {
                         Directory.CreateDirectory(destPath);
                     }
@@ -85,7 +85,10 @@ namespace Utilities
                 {
                     if (forceClean)
                     {
-                        DeleteDirQuietly(path, true);
+                        if (!DeleteDirQuietly(path, true))
+                        {
+                            return false;
+                        }
                         Directory.CreateDirectory(path);
                     }
                 }
@@ -158,19 +161,20 @@ namespace Utilities
                 }
 
                 // Get the files in the directory and copy them to the new location.
+                bool copied = true;
                 string[] files = Directory.GetFiles(srcDirPath);
                 foreach (string file in files)
                 {
-                    CopyFileQuietly(file, Path.Combine(destDirPath, Path.GetFileName(file)));
+                    copied &= CopyFileQuietly(file, Path.Combine(destDirPath, Path.GetFileName(file)));
                 }
 
                 // Copying Subdirs
                 string[] dirs = Directory.GetDirectories(srcDirPath);
                 foreach (string dir in dirs)
                 {
-                    CopyDirectoryQuietly(dir, Path.Combine(destDirPath, Path.GetFileName(dir)));
+                    copied &= CopyDirectoryQuietly(dir, Path.Combine(destDirPath, Path.GetFileName(dir)));
                 }
-                success = true;
+                success = copied;
             }
             catch (Exception ex)
             {

@@ -150,7 +150,7 @@ namespace Utilities
                 return false;
             }
             IntPtr _pointerWholeStarter = Marshal.AllocHGlobal(firmWareBufferSize);
-            WinAPI.GetSystemFirmwareTable(provider, 0, _pointerWholeStarter, firmWareBufferSize);
+            WinAPI.GetSystemFirmwareTable(provider, table, _pointerWholeStarter, firmWareBufferSize);
             if (Marshal.GetLastWin32Error() != 0)
             {
                 Log.Error(string.Format("isExcaliburCapableBIOS GetSystemFirmwareTable failed. Last Win32 Error {0}", Marshal.GetLastWin32Error()));

@@ -63,7 +63,7 @@ namespace Utilities
             }
 
             //read and decrypt cipher file
-            using (FileStream fs = new FileStream(strFile, FileMode.Open))
+            using (FileStream fs = new FileStream(strFile, FileMode.Open, FileAccess.Read))
             {
                 byte[] bytData = new byte[fs.Length];
                 fs.Read(bytData, 0, (int)fs.Length);
@@ -153,7 +153,7 @@ namespace Utilities
             }
 
             //Extraxt top 32 bytes as SHA256 and remaining as encrypted original data
-            if (bytData.Length <= SHA256Length)
+            if (bytData.Length < SHA256Length)
             {
                 return null;
             }

@@ -484,7 +484,7 @@ namespace Utilities
                             Signature = (string)r.Attribute("signature"),
                             Url = r.Value
                         }).ToList())
-                    });
+                    }).ToList();
             }
             catch (Exception e)
             {

@@ -139,12 +139,15 @@ namespace TelemetryLib
                     // to the new instance.
                     if (e.ExceptionDetails.InnerException.InnerException?.GetType() == typeof(ProxySettingException))
                     {
-                        // This swaps Client outside m_lock, so it can run at the same time as
-                        // StartClient or StopClient.
-                        Client.Clear();
-                        Func<string, string> helper = DummyHelper;
-                        Client = QueueMessageClient.GetInstance(GetConfiguration(), helper);
-                        Client.ExceptionEvent += client_exceptionHandler;
+                        // Client is swapped under m_lock, so StartClient and StopClient see either
+                        // the old client or the new one.
+                        lock (m_lock)
+                        {
+                            Client.Clear();
+                            Func<string, string> helper = DummyHelper;
+                            Client = QueueMessageClient.GetInstance(GetConfiguration(), helper);
+                            Client.ExceptionEvent += client_exceptionHandler;
+                        }
                         return;
                     }
                 }

@@ -108,7 +108,7 @@ namespace Microsoft.Dism
             Require(File.Exists(packagePath) || Directory.Exists(packagePath), "The package does not exist: " + packagePath);
         }
 
-        public static void CommitImage(DismSession session, bool flag, DismProgressCallback progress, object userData)
+        public static void CommitImage(DismSession session, bool discardChanges, DismProgressCallback progress, object userData)
         {
             EnsureOpen(session);
         }
