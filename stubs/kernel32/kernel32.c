@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Windows kernel32 function GetSystemFirmwareTable, which Linux lacks.
- * Built by 001_Utilities/Utilities.csproj into libkernel32.so, the library that
+ * Built by Utilities/Utilities.csproj into libkernel32.so, the library that
  * NativeWrapper.WinAPI's DllImport of "kernel32" loads off Windows.
  * Serves the 'RSMB' provider only: an 8-byte RawSMBIOSData header followed by the raw SMBIOS
  * structure table, read from the file named by SMBIOS_TABLE, else from the one Linux shows.
