@@ -11,14 +11,13 @@ namespace Utilities
     {
         private static readonly Lazy<T> _instance = new Lazy<T>(() =>
         {
-            var isnalce = (T)Activator.CreateInstance(typeof(T), true);
+            var instance = (T)Activator.CreateInstance(typeof(T), true);
 
-            var service = isnalce as IInitializable;
             // Initialize runs once, inside the Lazy factory, so callers never see an instance
             // before it has been initialized.
-            service?.Initialize();
+            (instance as IInitializable)?.Initialize();
 
-            return isnalce;
+            return instance;
         });
 
         protected SingletonBase()
