@@ -54,9 +54,8 @@ namespace TelemetryLib
                 IsWorking = false;
                 //Calling the methods
                 MessageClientConfiguration config = GetConfiguration();
-                Func<string, string> helper = DummyHelper;
                 //Create client instance and intialize exception handler
-                Client = QueueMessageClient.GetInstance(config, helper);
+                Client = QueueMessageClient.GetInstance(config, DummyHelper);
                 Client.ExceptionEvent += client_exceptionHandler;
             }
             catch (ArgumentException ex)
@@ -144,8 +143,7 @@ namespace TelemetryLib
                         lock (m_lock)
                         {
                             Client.Clear();
-                            Func<string, string> helper = DummyHelper;
-                            Client = QueueMessageClient.GetInstance(GetConfiguration(), helper);
+                            Client = QueueMessageClient.GetInstance(GetConfiguration(), DummyHelper);
                             Client.ExceptionEvent += client_exceptionHandler;
                         }
                         return;

@@ -121,7 +121,7 @@ namespace Utilities
             }
             catch (Exception ex)
             {
-                Log.Error("GetValidFullPath failed with exception: " + ex.Message.ToString());
+                Log.Error("GetValidFullPath failed with exception: " + ex.Message);
             }
 
             return srcPath;

@@ -31,9 +31,9 @@ namespace Utilities
         /// </summary>
         public static string getPlatformID()
         {
-            WinAPI.RawSMBIOSData rawSMbiosData = new WinAPI.RawSMBIOSData();
-            WinAPI.SMBIOSHEADER SMbiosHeader = new WinAPI.SMBIOSHEADER();
-            WinAPI.OEMString oemString = new WinAPI.OEMString();
+            WinAPI.RawSMBIOSData rawSMbiosData;
+            WinAPI.SMBIOSHEADER SMbiosHeader;
+            WinAPI.OEMString oemString;
 
             int firmWareBufferSize;
             try
@@ -125,9 +125,9 @@ namespace Utilities
         /// </summary>
         public static bool isExcaliburCapableBIOS(WinAPI.Provider provider, int table)
         {
-            WinAPI.RawSMBIOSData rawSMbiosData = new WinAPI.RawSMBIOSData();
-            WinAPI.SMBIOSHEADER SMbiosHeader = new WinAPI.SMBIOSHEADER();
-            WinAPI.TokenEntry tokenEntry = new WinAPI.TokenEntry();
+            WinAPI.RawSMBIOSData rawSMbiosData;
+            WinAPI.SMBIOSHEADER SMbiosHeader;
+            WinAPI.TokenEntry tokenEntry;
 
             int firmWareBufferSize;
             try
@@ -259,8 +259,8 @@ namespace Utilities
         /// </summary>
         public static void GetManufacturingDate(out string manufacture_date, out string first_poweron_date)
         {
-            WinAPI.RawSMBIOSData rawSMbiosData = new WinAPI.RawSMBIOSData();
-            WinAPI.SMBIOSHEADER SMbiosHeader = new WinAPI.SMBIOSHEADER();
+            WinAPI.RawSMBIOSData rawSMbiosData;
+            WinAPI.SMBIOSHEADER SMbiosHeader;
 
             WinAPI.Provider provider = WinAPI.Provider.RSMB;
             manufacture_date = string.Empty;
