@@ -54,7 +54,7 @@ namespace Utilities
 
         public static byte[] AES256_Decrypt(byte[] bytesToBeDecrypted, byte[] key, byte[] iv)
         {
-            byte[] deEncryptedBytes = null;
+            byte[] decryptedBytes = null;
             if (bytesToBeDecrypted == null || key == null || iv == null)
             {
                 Log.Error("Arguments can't be set to null in AES256 Decrypt function.");
@@ -74,10 +74,10 @@ namespace Utilities
                         cs.FlushFinalBlock();
                         cs.Close();
                     }
-                    deEncryptedBytes = ms.ToArray();
+                    decryptedBytes = ms.ToArray();
                 }
             }
-            return deEncryptedBytes;
+            return decryptedBytes;
         }
     }
 }

@@ -50,14 +50,14 @@ namespace Utilities
             {
                 return false;
             }
-            var pk = obj as OSInfo;
-            if (ReferenceEquals(pk, null))
+            var other = obj as OSInfo;
+            if (ReferenceEquals(other, null))
             {
                 return false;
             }
-            return string.Equals(this.Code, pk.Code)
-                   && string.Equals(this.SubCode, pk.SubCode)
-                   && this.Index == pk.Index;
+            return string.Equals(this.Code, other.Code)
+                   && string.Equals(this.SubCode, other.SubCode)
+                   && this.Index == other.Index;
         }
 
         public override int GetHashCode()
